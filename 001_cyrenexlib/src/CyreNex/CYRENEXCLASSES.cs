@@ -66,7 +66,7 @@ namespace CyreNex
                     {
                         ArrayList toRemove = new ArrayList();
                         foreach (string fileName in slLibFiles.GetKeyList())
-                            if (!File.Exists(library_path + "\\" + fileName))
+                            if (!File.Exists(Path.Combine(library_path, fileName)))
                                 toRemove.Add(fileName);
                         foreach (string fileName in toRemove)
                             slLibFiles.Remove(fileName);
@@ -85,7 +85,7 @@ namespace CyreNex
         {
             try
             {
-                library_path = Path.GetDirectoryName(Application.ExecutablePath) + "\\Library";
+                library_path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Library");
                 if (Directory.Exists(library_path))
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(library_path);
@@ -93,7 +93,7 @@ namespace CyreNex
                         slLibFiles.Add(fileInfo.Name, fileInfo.LastWriteTime);
                     LastModifLibrary = DateTime.Now.Ticks;
                 }
-                string filename = Path.GetDirectoryName(Application.ExecutablePath) + "\\GarrodexManager.exe.config";
+                string filename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarrodexManager.exe.config");
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.Load(filename);
@@ -355,9 +355,9 @@ namespace CyreNex
                     info.m_lastPing = DateTime.Now.Ticks;
                     node = new LinkedListNode<GMachine>(info);
                     if (m_currentMachine != null)
-                        m_machineList.AddAfter(m_currentMachine, info);
+                        m_machineList.AddAfter(m_currentMachine, node);
                     else
-                        m_machineList.AddLast(info);
+                        m_machineList.AddLast(node);
                     m_machineDict.Add(machineName, node);
                 }
                 else
@@ -408,9 +408,9 @@ namespace CyreNex
                     info.m_lastPing = DateTime.Now.Ticks;
                     node = new LinkedListNode<GMachine>(info);
                     if (m_currentMachine != null)
-                        m_machineList.AddAfter(m_currentMachine, info);
+                        m_machineList.AddAfter(m_currentMachine, node);
                     else
-                        m_machineList.AddLast(info);
+                        m_machineList.AddLast(node);
                     m_machineDict.Add(machineName, node);
                 }
                 else
@@ -504,12 +504,12 @@ namespace CyreNex
         public StdCalculator(string AssemblyName, string TypeName, object dataIni, Calculator.TYPECALC typCalc)
         {
             m_type = typCalc;
-            string m_curPath = Path.GetDirectoryName(Application.ExecutablePath);
+            string m_curPath = AppDomain.CurrentDomain.BaseDirectory;
             switch (m_type)
             {
                 case TYPECALC.Standard:
                     {
-                        Assembly assembly = Assembly.LoadFrom(m_curPath + @"\" + AssemblyName + ".dll");
+                        Assembly assembly = Assembly.LoadFrom(Path.Combine(m_curPath, AssemblyName + ".dll"));
                         Calculator = assembly.CreateInstance(TypeName
                             , true
                             , BindingFlags.Instance | BindingFlags.Public

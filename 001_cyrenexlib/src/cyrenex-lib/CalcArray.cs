@@ -198,7 +198,7 @@ namespace CyreNex
 			if (Index<Contents.Count) {
 				itm=(CalcItem)Contents[Index];
 				int debut=Index;
-				while (itm!=null && itm.m_state==CalcItem.ITEMSTATE.Evaluated) {
+				while (itm!=null && itm.m_state==CalcItem.STATE.DONE) {
 					Index++;
 					if (Index>=Contents.Count) Index=0;
 					if (Index!=debut)
@@ -288,7 +288,7 @@ namespace CyreNex
 							bCalculating=false;
 							foreach (InfosMachine infomac in realmachine.Value.infos)
 							{
-								if (infomac.State==InfosMachine.INFOSTATE.Calculating)
+								if (infomac.State==InfosMachine.INFOSTATE.Ok)
 								{
 									bCalculating=true;
 									break;
@@ -308,7 +308,7 @@ namespace CyreNex
 								bool bToRemove=false;
 								if (infomac.State==InfosMachine.INFOSTATE.ToRemove)
 									bToRemove=true;
-								else if (infomac.State==InfosMachine.INFOSTATE.Calculating && m_Wait1>0 && diff>m_Wait1)	// No item received for longer than iWait1
+								else if (infomac.State==InfosMachine.INFOSTATE.Ok && m_Wait1>0 && diff>m_Wait1)	// No item received for longer than iWait1
 								{
 									bToRemove=true;
 								}

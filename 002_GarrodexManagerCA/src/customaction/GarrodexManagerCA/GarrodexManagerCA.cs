@@ -152,7 +152,7 @@ namespace GarrodexManagerCustomAction
 		{
 			try
 			{
-				configFilePath = new FileInfo(Application.ExecutablePath).DirectoryName + @"\ZelManager.exe.config";
+				configFilePath = Path.Combine(new FileInfo(Application.ExecutablePath).DirectoryName, "GarrodexManager.exe.config");
 				docXml = new XmlDocument();
 				docXml.XmlResolver = null;
 				docXml.Load(configFilePath);
