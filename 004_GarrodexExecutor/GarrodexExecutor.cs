@@ -10,7 +10,7 @@ namespace CyreNex
     public class GarrodexExecutor : ServiceBase
     {
         private Timer m_pingTimer;
-        private GarrodexManagerObj m_manager;
+        private GarrodexManagerObj m_manager;  // a field: Mono ran new GarrodexManagerObj().pingMachine(...) on the proxy itself and crashed
 
         public GarrodexExecutor()
         {
