@@ -82,6 +82,13 @@ namespace CyreNex.Tests
         }
 
         [Fact]
+        public void NoItemsEndAtOnce()
+        {
+            Assert.Equal(new object[] { CalcArray.CALCRESULT.CalcOk },
+                Client.Calculate(Executor, "SquareCalc", "SquareCalc.Square", Calculator.TYPECALC.Standard, null, 0, "", 10000, 0));
+        }
+
+        [Fact]
         public void TimeoutAllCalcWhenTheWaitRunsOut()
         {
             Assert.Equal(CalcArray.CALCRESULT.TimeoutAllCalc,

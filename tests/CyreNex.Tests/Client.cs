@@ -16,22 +16,22 @@ namespace CyreNex.Tests
             RemotingConfiguration.RegisterWellKnownClientType(typeof(GarrodexManagerObj), "tcp://localhost:9001/GarrodexManagerObj");
         }
 
-        // Calculates the items 1 to 5; gives the result code, then each result. No assembly: server-activated.
-        public static object[] Calculate(string urlFmt, string assemblyName, string typeName, Calculator.TYPECALC typeCalc, object data, int nbprocs, string machineName, int waitAll)
+        // Calculates the items 1 to nbItems; gives the result code, then each result. No assembly: server-activated.
+        public static object[] Calculate(string urlFmt, string assemblyName, string typeName, Calculator.TYPECALC typeCalc, object data, int nbprocs, string machineName, int waitAll, int nbItems = 5)
         {
             if (s_client == null)
                 s_client = (Client)AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation).CreateInstanceAndUnwrap(typeof(Client).Assembly.FullName, typeof(Client).FullName);
-            return s_client.Run(urlFmt, assemblyName, typeName, typeCalc, data, nbprocs, machineName, waitAll);
+            return s_client.Run(urlFmt, assemblyName, typeName, typeCalc, data, nbprocs, machineName, waitAll, nbItems);
         }
 
-        public object[] Run(string urlFmt, string assemblyName, string typeName, Calculator.TYPECALC typeCalc, object data, int nbprocs, string machineName, int waitAll)
+        public object[] Run(string urlFmt, string assemblyName, string typeName, Calculator.TYPECALC typeCalc, object data, int nbprocs, string machineName, int waitAll, int nbItems)
         {
             CalcArray calc = assemblyName == null ? new CalcArray(urlFmt) : new CalcArray(urlFmt, data, assemblyName, typeName, typeCalc, nbprocs, machineName);
-            for (int i = 1; i <= 5; i++)
+            for (int i = 1; i <= nbItems; i++)
                 calc.AddItem(i);
-            object[] rez = new object[6];
+            object[] rez = new object[nbItems + 1];
             rez[0] = calc.Calculate(true, waitAll, 0);
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < nbItems; i++)
                 rez[i + 1] = calc.getResult(i);
             return rez;
         }

@@ -28,6 +28,24 @@ namespace CyreNex.Tests
         }
 
         [Fact]
+        public void TimedOutMachineLeavesTheRoundRobin()
+        {
+            using (StartManager(1, 300))
+            {
+                Service.Manager().pingMachine("a", 2, "");
+                Assert.Equal(new object[] { "a@1" }, Service.Manager().getNProcs(1).ToArray());
+                Thread.Sleep(1500);
+                Service.Manager().pingMachine("b", 2, "");
+                // The round-robin starts at a, which has timed out: b's processes are handed out once
+                Assert.Equal(new object[] { "b@1", "b@2" }, Service.Manager().getNProcs(5).ToArray());
+                Thread.Sleep(1500);
+                Assert.Empty(Service.Manager().getAllProcs());
+                Service.Manager().pingMachine("c", 1, "");
+                Assert.Equal(new object[] { "c@1" }, Service.Manager().getAllProcs().ToArray());
+            }
+        }
+
+        [Fact]
         public void PingTellsOfLibraryChangesEveryTestLibrarySeconds()
         {
             using (Service manager = StartManager(300, 2))

@@ -36,11 +36,15 @@ namespace CyreNex.Tests
         public void RemovedMachineIsInNoList()
         {
             GarrodexManagerObj manager = new GarrodexManagerObj();
-            manager.addMachine("a", 1, "");
+            manager.addMachine("a", 2, "");
             manager.addMachine("b", 1, "");
+            Assert.Equal(new[] { "a@1" }, Names(manager.getNProcs(1)));
             manager.removeMachine("a");
             Assert.Equal(new[] { "b@1" }, Names(manager.getAllProcs()));
             Assert.Empty(manager.get1Machine("a"));
+            // a was the round-robin's next machine: machines added later are still registered
+            manager.addMachine("c", 1, "");
+            Assert.Equal(new[] { "b@1", "c@1" }, Names(manager.getAllProcs()));
         }
     }
 }

@@ -178,6 +178,11 @@ namespace CyreNex
                     {
                         nodeToRemove = node;
                         node = node.Next;
+                        if (m_currentMachine == nodeToRemove)
+                        {
+                            m_currentMachine = node;
+                            m_currentProc = 1;
+                        }
                         m_machineDict.Remove(nodeToRemove.Value.m_machineName);
                         m_machineList.Remove(nodeToRemove);
                     }
@@ -255,6 +260,11 @@ namespace CyreNex
                     {
                         m_currentMachine = m_machineList.First;
                         m_currentProc = 1;
+                    }
+                    if (mStop == nodeToRemove)
+                    {
+                        mStop = m_currentMachine;
+                        bFirst = true;
                     }
                 }
             }
@@ -381,6 +391,11 @@ namespace CyreNex
                 LinkedListNode<GMachine> node = null;
                 if (m_machineDict.TryGetValue(machineName, out node))
                 {
+                    if (m_currentMachine == node)
+                    {
+                        m_currentMachine = node.Next;
+                        m_currentProc = 1;
+                    }
                     m_machineList.Remove(node);
                     m_machineDict.Remove(machineName);
                 }

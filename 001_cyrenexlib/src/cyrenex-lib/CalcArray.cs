@@ -194,7 +194,7 @@ namespace CyreNex
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		public CalcItem GetNextItem() {
 			CalcItem itm=null;
-			bool isDone=false;
+			bool isDone=Contents.Count==0;
 			if (Index<Contents.Count) {
 				itm=(CalcItem)Contents[Index];
 				int debut=Index;
@@ -263,7 +263,7 @@ namespace CyreNex
 			}
 			// The function returns:
 			// - TimeoutAllCalc when iWaitAll elapsed before all calculations were ended
-			// - NoExecutorAvailable when there was no machine to calculate
+			// - NoExecutorAvailable when there was no machine to calculate, or the calculations could not be started
 			// - CalcOk otherwise
 			return ires;
 		}
@@ -416,6 +416,9 @@ namespace CyreNex
 			}
 			catch (Exception e) {
 				Tracer.Msg(e.Message);
+				ires=CalcArray.CALCRESULT.NoExecutorAvailable;
+				Calculating=false;
+				m_Ended.Set();
 			}
 		}
 	}
