@@ -102,13 +102,13 @@ namespace CyreNex
                         {
                             XmlNodeList nl = node.SelectNodes("/configuration/appSettings/add[@key=\"wait_remove\"]");
                             {
-                                string sleepTimeIn;
+                                string waitRemoveValue;
                                 if (nl.Count > 0)
                                 {
-                                    sleepTimeIn = nl[0].Attributes["value"].Value;
+                                    waitRemoveValue = nl[0].Attributes["value"].Value;
                                     try
                                     {
-                                        wait_remove = long.Parse(sleepTimeIn) * TimeSpan.TicksPerSecond;
+                                        wait_remove = long.Parse(waitRemoveValue) * TimeSpan.TicksPerSecond;
                                     }
                                     catch (Exception)
                                     {
@@ -117,13 +117,13 @@ namespace CyreNex
                                 }
                                 nl = node.SelectNodes("/configuration/appSettings/add[@key=\"test_library\"]");
                                 {
-                                    string LowThreshold;
+                                    string testLibraryValue;
                                     if (nl.Count > 0)
                                     {
-                                        LowThreshold = nl[0].Attributes["value"].Value;
+                                        testLibraryValue = nl[0].Attributes["value"].Value;
                                         try
                                         {
-                                            test_library = long.Parse(LowThreshold) * TimeSpan.TicksPerSecond;
+                                            test_library = long.Parse(testLibraryValue) * TimeSpan.TicksPerSecond;
                                         }
                                         catch (Exception)
                                         {
@@ -288,7 +288,7 @@ namespace CyreNex
                 long date = DateTime.Now.Ticks;
 
                 LinkedListNode<GMachine> node = null;
-                LinkedListNode<GMachine> nodeToRemove = null;
+                LinkedListNode<GMachine> nextNode = null;
                 GMachine info;
                 if (m_machineDict.TryGetValue(machineName, out node))
                 {
@@ -317,12 +317,12 @@ namespace CyreNex
                     }
                     else
                     {
-                        nodeToRemove = node.Next; ;
+                        nextNode = node.Next;
                         m_machineDict.Remove(node.Value.m_machineName);
                         m_machineList.Remove(node);
                         if (m_currentMachine == node)
                         {
-                            m_currentMachine = nodeToRemove;
+                            m_currentMachine = nextNode;
                             m_currentProc = 1;
                         }
                         if (m_currentMachine == null)
@@ -519,12 +519,12 @@ namespace CyreNex
         public StdCalculator(string AssemblyName, string TypeName, object dataIni, Calculator.TYPECALC typCalc)
         {
             m_type = typCalc;
-            string m_curPath = AppDomain.CurrentDomain.BaseDirectory;
+            string curPath = AppDomain.CurrentDomain.BaseDirectory;
             switch (m_type)
             {
                 case TYPECALC.Standard:
                     {
-                        Assembly assembly = Assembly.LoadFrom(Path.Combine(m_curPath, AssemblyName + ".dll"));
+                        Assembly assembly = Assembly.LoadFrom(Path.Combine(curPath, AssemblyName + ".dll"));
                         Calculator = assembly.CreateInstance(TypeName
                             , true
                             , BindingFlags.Instance | BindingFlags.Public
@@ -665,7 +665,7 @@ namespace CyreNex
     {
         public static Calculator GetCalculator(string MachineName, string RemoteObjectUrlFmt, string assemblyName, string typeName, Calculator.TYPECALC typeCalc, object dataIni, bool bClientActivated)
         {
-            Calculator zcCalculator = null;
+            Calculator calculator = null;
             try
             {
                 if (bClientActivated)
@@ -685,7 +685,7 @@ namespace CyreNex
                             , null
                             , attrs
                             , null);
-                        zcCalculator = (Calculator)oh.Unwrap();
+                        calculator = (Calculator)oh.Unwrap();
                     }
                     else
                     {
@@ -697,7 +697,7 @@ namespace CyreNex
                             , null
                             , attrs
                             , null);
-                        zcCalculator = (Calculator)oh1.Unwrap();
+                        calculator = (Calculator)oh1.Unwrap();
 
                     }
                 }
@@ -705,15 +705,15 @@ namespace CyreNex
                 {
                     {
                         string objUri = string.Format(RemoteObjectUrlFmt, MachineName);
-                        zcCalculator = (Calculator)Activator.GetObject(typeof(Calculator), objUri);
+                        calculator = (Calculator)Activator.GetObject(typeof(Calculator), objUri);
                     }
                 }
             }
             catch (Exception)
             {
-                zcCalculator = null;
+                calculator = null;
             }
-            return zcCalculator;
+            return calculator;
         }
     };
     public class CalcThread
@@ -721,7 +721,7 @@ namespace CyreNex
         #region Threaded routines
         private static void CalculateItem(IAsyncResult ar) //threaded !!
         {
-            InfosMachine infosL = null; ;
+            InfosMachine infosL = null;
             try
             {
                 object[] array = (object[])ar.AsyncState;
@@ -829,13 +829,13 @@ namespace CyreNex
 
                 if (infos.info0.PingObj!=null)
                 {
-                    infos.zcCalculator = RemoteCalculator.GetCalculator(GetRealMachineName(machineName), m_RemoteObjectUrlFmt, calcArray.m_assemblyName, calcArray.m_typeName, calcArray.m_typeCalc, calcArray.m_data, calcArray.m_clientactivated);
+                    infos.calculator = RemoteCalculator.GetCalculator(GetRealMachineName(machineName), m_RemoteObjectUrlFmt, calcArray.m_assemblyName, calcArray.m_typeName, calcArray.m_typeCalc, calcArray.m_data, calcArray.m_clientactivated);
                 }
                 Monitor.Enter(infos);
                 infos.lastItemDate = DateTime.Now.Ticks;
                 Monitor.Exit(infos);
 
-                if (infos.zcCalculator != null )
+                if (infos.calculator != null )
                 {
                     CalcItem execInfo = null;
                     infos.Abort = calcArray.Abort || infos.Abort;
@@ -844,7 +844,7 @@ namespace CyreNex
                         execInfo = calcArray.GetNextItem();
                         if (execInfo != null)
                         {
-                            AsyncMethodCaller caller1 = new AsyncMethodCaller(infos.zcCalculator.Calculate);
+                            AsyncMethodCaller caller1 = new AsyncMethodCaller(infos.calculator.Calculate);
                             caller1.BeginInvoke(execInfo.m_Parameters, new AsyncCallback(CalculateItem), new object[] { caller1, this, execInfo });
                         }
                     }
@@ -866,7 +866,7 @@ namespace CyreNex
 
     public class InfosMachine
     {
-        public Calculator zcCalculator;
+        public Calculator calculator;
 
         private long m_nbItems = 0;
         public bool Abort = false;

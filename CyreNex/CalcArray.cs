@@ -153,8 +153,8 @@ namespace CyreNex
 			m_clientactivated=false;
 			m_data=null;
 			try {
-				GarrodexManagerObj zmo=new GarrodexManagerObj();
-				Machines=zmo.getAllProcs();
+				GarrodexManagerObj manager=new GarrodexManagerObj();
+				Machines=manager.getAllProcs();
 			} catch (Exception ) {
 				Machines=new ArrayList();
 			}

@@ -111,7 +111,7 @@ namespace GarrodexManagerCustomAction
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "GarrodexManager Setup";
 			this.TopMost = true;
-			this.Load += new System.EventHandler(this.GarrodexExecutorCA_Load);
+			this.Load += new System.EventHandler(this.GarrodexManagerCA_Load);
 			this.ResumeLayout(false);
 
 		}
@@ -148,7 +148,7 @@ namespace GarrodexManagerCustomAction
 			this.Close();
 		}
 
-		private void GarrodexExecutorCA_Load(object sender, System.EventArgs e)
+		private void GarrodexManagerCA_Load(object sender, System.EventArgs e)
 		{
 			try
 			{
