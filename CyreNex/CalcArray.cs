@@ -247,7 +247,7 @@ namespace CyreNex
 		public CalcArray.CALCRESULT Calculate(bool bNewThread, bool bBlocking, int iWaitAll, int iWait1) {
 			NbIters=0;
 			m_WaitAll=iWaitAll;
-			m_Wait1=(long)iWait1*10000;		// 10 000 ticks in a millisec, ticks=100 nanosecs
+			m_Wait1=iWait1*TimeSpan.TicksPerMillisecond;
 			Calculating=true;
 			Thread thwatch=new Thread(new ThreadStart(WatchCalc));
 			thwatch.IsBackground=true;
@@ -284,7 +284,7 @@ namespace CyreNex
 					bool bCalculating;
 					foreach (KeyValuePair<string,InfosMachine0> realmachine in infos0) {
 						diff=now-realmachine.Value.lastPing;
-						if (diff>150000000) {	// 15 seconds
+						if (diff>15*TimeSpan.TicksPerSecond) {
 							bCalculating=false;
 							foreach (InfosMachine infomac in realmachine.Value.infos)
 							{
@@ -314,8 +314,8 @@ namespace CyreNex
 								}
 								if (bToRemove) {
 									Monitor.Enter(Machines);
-									if (Machines.Contains((string)infos.GetKey(i))) {
-										Machines.Remove((string)infos.GetKey(i));
+									if (Machines.Contains(infos.GetKey(i))) {
+										Machines.Remove(infos.GetKey(i));
 									}
 									Monitor.Exit(Machines);
 								}
@@ -390,8 +390,7 @@ namespace CyreNex
 					}
 
 					if (m_WaitAll>0) {
-						bool b=calcDone.WaitOne(m_WaitAll,false);
-						if (!b)
+						if (!calcDone.WaitOne(m_WaitAll,false))
 							ires=CalcArray.CALCRESULT.TimeoutAllCalc;					
 					}
 					else
