@@ -142,7 +142,7 @@ namespace GarrodexManagerCustomAction
 					sc.Start();
 				}
 			}
-			catch (System.Exception exp)
+			catch (System.Exception)
 			{
 			}		
 			this.Close();
@@ -165,7 +165,7 @@ namespace GarrodexManagerCustomAction
 					editManagerPort.Text = nodes[0].Attributes["port"].Value;
 				}
 			}
-			catch (System.Exception exp)
+			catch (System.Exception)
 			{
 				docXml = null;
 			}
